@@ -201,8 +201,6 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         private static void ProcessReadPdfPagesTask(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, PdfPageConvertedToAtalaImageHandler pageProcessedHandler, CancellationToken cancellationToken) {
             Guid streamId = Guid.NewGuid();
 
-            Guid group = SaveStreamToMemoryMapFile(stream);
-
             int frameCount = 0;
             lock (pdfDecoderSynchObj) {
                 stream.Seek(0, SeekOrigin.Begin);
@@ -210,6 +208,8 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 ImageInfo imageInfo = pdfDecoder.GetImageInfo(stream);
                 frameCount = imageInfo.FrameCount;
             }
+
+            Guid group = SaveStreamToMemoryMapFile(stream);
 
             InitializeBatchOperation(streamId, frameCount);
 
@@ -379,7 +379,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static Guid SaveStreamToMemoryMapFile(Stream stream) {
             Guid group = Guid.NewGuid();
-            MemoryMappedFile file = MemoryMappedFile.CreateNew(group.ToString(), stream.Length);
+            MemoryMappedFile file = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), group.ToString()), FileMode.CreateNew, null, stream.Length);
             using (MemoryMappedViewStream viewStream = file.CreateViewStream()) {
                 stream.Seek(0, SeekOrigin.Begin);
                 stream.CopyTo(viewStream);
@@ -395,6 +395,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 if (file != null) {
                     try {
                         file.Dispose();
+                        File.Delete(Path.Combine(Path.GetTempPath(), groupId.ToString()));
                     }
                     catch {
                     }
@@ -441,7 +442,6 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 Guid taskId = Guid.NewGuid();
                 var worker = new BackgroundWorker();
                 worker.DoWork += (sender, e) => {
-                    Interlocked.Increment(ref parallelProcessing);
                     try {
                         ProcessTask(streamId, groupId, taskId, args);
                     }
@@ -504,7 +504,6 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 try {
                     lock (tasks[taskId].SyncRoot()) {
                         if (tasks[taskId].IsCancelled()) {
-                            tasks[taskId].Signal();
                             return;
                         }
                         tasks[taskId].GetProcess().StartInfo.FileName = compiler.ExePath;
@@ -530,7 +529,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                         return;
                     }
                     try {
-                        using (MemoryMappedFile file = MemoryMappedFile.OpenExisting(targetid)) {
+                        using (MemoryMappedFile file = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), targetid), FileMode.Open)) {
                             using (MemoryMappedViewStream viewStream = file.CreateViewStream()) {
                                 convertedImage = new AtalaImage(viewStream);
                             }
@@ -545,6 +544,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 finally {
                     tasks[taskId].GetProcess().Dispose();
                     tasks[taskId].SetProcess(null);
+                    File.Delete(Path.Combine(Path.GetTempPath(), targetid)); // a killed worker leaves its result map
                 }
             }
             catch (Exception ex) {
@@ -567,6 +567,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 tasksToProcess.RemoveAt(0);
             }
             if (tasks.TryGetValue(taskId, out ProcessWorker t)) {
+                Interlocked.Increment(ref parallelProcessing);
                 t.Start2();
             }
         }

@@ -1,0 +1,42 @@
+// Stand-in for the dotImage SDK's PdfDecoder: hands the rendering on to PDFtoImage (PDFium and SkiaSharp).
+namespace Atalasoft.Imaging.Codec.Pdf {
+    using System;
+    using System.Drawing;
+    using System.IO;
+    using PDFtoImage;
+
+    public class PdfDecoder : IDisposable {
+        /// <summary>
+        /// Resolution in dpi
+        /// </summary>
+        public int Resolution { get; set; } = 96;
+
+        public RenderSettings RenderSettings { get; set; }
+
+        public string Password { get; set; }
+
+        public ImageInfo GetImageInfo(Stream stream) {
+            return new ImageInfo { FrameCount = Conversion.GetPageCount(stream, true, Password) };
+        }
+
+        public AtalaImage Read(Stream stream, int frameIndex, Action progress) {
+            return Render(stream, frameIndex, new RenderOptions(Dpi: Resolution, WithAnnotations: WithAnnotations));
+        }
+
+        /// <summary>
+        /// Draws srcRect, in PDF points, scaled to scaledSize pixels
+        /// </summary>
+        public AtalaImage RasterizeScaledRegion(Stream stream, int frameIndex, Rectangle srcRect, Size scaledSize, Action progress) {
+            return Render(stream, frameIndex, new RenderOptions(Width: scaledSize.Width, Height: scaledSize.Height, WithAnnotations: WithAnnotations, Bounds: srcRect));
+        }
+
+        private bool WithAnnotations => RenderSettings == null || RenderSettings.AnnotationSettings != AnnotationRenderSettings.RenderNone;
+
+        private AtalaImage Render(Stream stream, int frameIndex, RenderOptions options) {
+            return new AtalaImage(Conversion.ToImage(stream, frameIndex, true, Password, options));
+        }
+
+        public void Dispose() {
+        }
+    }
+}
