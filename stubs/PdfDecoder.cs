@@ -24,10 +24,10 @@ namespace Atalasoft.Imaging.Codec.Pdf {
         }
 
         /// <summary>
-        /// Draws srcRect, in PDF points, scaled to scaledSize pixels
+        /// Draws srcRect, in PDF points from the top left corner, scaled to scaledSize pixels
         /// </summary>
         public AtalaImage RasterizeScaledRegion(Stream stream, int frameIndex, Rectangle srcRect, Size scaledSize, Action progress) {
-            return Render(stream, frameIndex, new RenderOptions(Width: scaledSize.Width, Height: scaledSize.Height, WithAnnotations: WithAnnotations, Bounds: srcRect));
+            return Render(stream, frameIndex, new RenderOptions(Width: scaledSize.Width, Height: scaledSize.Height, WithAnnotations: WithAnnotations, Bounds: srcRect, DpiRelativeToBounds: true));
         }
 
         private bool WithAnnotations => RenderSettings == null || RenderSettings.AnnotationSettings != AnnotationRenderSettings.RenderNone;

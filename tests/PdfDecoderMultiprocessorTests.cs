@@ -64,7 +64,7 @@ public class PdfDecoderMultiprocessorTests {
     }
 
     private static void AssertRegion(AtalaImage image) {
-        // page 1 from x 36 to 108: black, then white
+        // page 1 from x 60 to 84: black, then white
         Assert.Equal(new Size(100, 50), new Size(image.Width, image.Height));
         SKBitmap pixels = Pixels(image);
         Assert.Equal(SKColors.Black, pixels.GetPixel(20, 25));
@@ -73,7 +73,7 @@ public class PdfDecoderMultiprocessorTests {
 
     private static AtalaImage Region(PdfDecoderMultiprocessorSettings settings) {
         using (FileStream pdf = Pdf()) {
-            return PdfDecoderMultiprocessor.RasterizeScaledRegion(settings, pdf, 0, new Rectangle(36, 0, 72, 72), new Size(100, 50));
+            return PdfDecoderMultiprocessor.RasterizeScaledRegion(settings, pdf, 0, new Rectangle(60, 0, 24, 72), new Size(100, 50));
         }
     }
 
