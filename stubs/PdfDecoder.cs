@@ -20,21 +20,18 @@ namespace Atalasoft.Imaging.Codec.Pdf {
         }
 
         public AtalaImage Read(Stream stream, int frameIndex, Action progress) {
-            return Render(stream, frameIndex, new RenderOptions(Dpi: Resolution, WithAnnotations: WithAnnotations));
+            return new AtalaImage(Conversion.ToImage(stream, frameIndex, true, Password, new RenderOptions(Dpi: Resolution, WithAnnotations: WithAnnotations)));
         }
 
         /// <summary>
         /// Draws srcRect, in PDF points from the top left corner, scaled to scaledSize pixels
         /// </summary>
         public AtalaImage RasterizeScaledRegion(Stream stream, int frameIndex, Rectangle srcRect, Size scaledSize, Action progress) {
-            return Render(stream, frameIndex, new RenderOptions(Width: scaledSize.Width, Height: scaledSize.Height, WithAnnotations: WithAnnotations, Bounds: srcRect, DpiRelativeToBounds: true));
+            var options = new RenderOptions(Width: scaledSize.Width, Height: scaledSize.Height, WithAnnotations: WithAnnotations, Bounds: srcRect, DpiRelativeToBounds: true);
+            return new AtalaImage(Conversion.ToImage(stream, frameIndex, true, Password, options));
         }
 
         private bool WithAnnotations => RenderSettings == null || RenderSettings.AnnotationSettings != AnnotationRenderSettings.RenderNone;
-
-        private AtalaImage Render(Stream stream, int frameIndex, RenderOptions options) {
-            return new AtalaImage(Conversion.ToImage(stream, frameIndex, true, Password, options));
-        }
 
         public void Dispose() {
         }

@@ -2,7 +2,6 @@
 // args: "<pdf map>" "<result map>" --mode=1|2 --frameindex=N --resolution=R [--rendersettings.annotationsettings=K] [--password=P] [--srcrect=x,y,w,h --scaledsize=w,h]
 namespace Atalasoft.PdfReader.Multiprocessing {
     using System;
-    using System.Collections.Generic;
     using System.Drawing;
     using System.IO;
     using System.IO.MemoryMappedFiles;
