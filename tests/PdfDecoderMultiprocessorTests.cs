@@ -200,8 +200,14 @@ public class PdfDecoderMultiprocessorTests {
         PdfDecoderMultiprocessor.ParallelCount = 1;
         int mostWorkers = 0;
         var pages = Task.Run(() => ReadPages(new PdfDecoderMultiprocessorSettings()));
+        // and callers adding their pages at the same time
+        var images = Enumerable.Range(0, 3).Select(page => Task.Run(() => {
+            using (FileStream pdf = Pdf()) {
+                return PdfDecoderMultiprocessor.NewAtalaImage(new PdfDecoderMultiprocessorSettings(), pdf, page);
+            }
+        })).ToArray();
         try {
-            while (!pages.IsCompleted) {
+            while (!pages.IsCompleted || !images.All(image => image.IsCompleted)) {
                 mostWorkers = Math.Max(mostWorkers, Workers());
             }
         }
@@ -209,6 +215,7 @@ public class PdfDecoderMultiprocessorTests {
             PdfDecoderMultiprocessor.ParallelCount = Environment.ProcessorCount;
         }
         Assert.Equal(3, (await pages).Count);
+        Assert.All(await Task.WhenAll(images), Assert.NotNull);
         Assert.Equal(1, mostWorkers);
     }
 }

@@ -130,7 +130,9 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         private static AtalaImage ParallelDecoderNewAtalaImageTask(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, int frameIndex) {
             var pdfDecoder = new PdfDecoder();
             InitPdfDecoder(pdfDecoderSettings, ref pdfDecoder);
-            return pdfDecoder.Read(stream, frameIndex, null);
+            using (pdfDecoder) {
+                return pdfDecoder.Read(stream, frameIndex, null);
+            }
         }
         
         private static AtalaImage ProcessNewAtalaImageTask(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, int frameIndex, CancellationToken cancellationToken) {
@@ -183,17 +185,19 @@ namespace Atalasoft.PdfReader.Multiprocessing {
             var newPageProcessedHandler = pageProcessedHandler;
             var pdfDecoder = new PdfDecoder();
             InitPdfDecoder(pdfDecoderSettings, ref pdfDecoder);
-            for (int i = 0; i < frameCount; i++) {
-                if (cancellationToken.IsCancellationRequested) {
-                    break;
-                }
-                stream.Seek(0, SeekOrigin.Begin);
-                AtalaImage image = pdfDecoder.Read(stream, i, null);
-                if (pageProcessedHandler != null) {
-                    int pageIndex = i;
-                    Task.Run(() => {
-                        newPageProcessedHandler(image, pageIndex);
-                    }, cancellationToken);
+            using (pdfDecoder) {
+                for (int i = 0; i < frameCount; i++) {
+                    if (cancellationToken.IsCancellationRequested) {
+                        break;
+                    }
+                    stream.Seek(0, SeekOrigin.Begin);
+                    AtalaImage image = pdfDecoder.Read(stream, i, null);
+                    if (pageProcessedHandler != null) {
+                        int pageIndex = i;
+                        Task.Run(() => {
+                            newPageProcessedHandler(image, pageIndex);
+                        }, cancellationToken);
+                    }
                 }
             }
         }
@@ -212,6 +216,9 @@ namespace Atalasoft.PdfReader.Multiprocessing {
             Guid group = SaveStreamToMemoryMapFile(stream);
 
             InitializeBatchOperation(streamId, frameCount);
+            if (frameCount == 0) {
+                ReleaseTask(group, streamId, default(Guid), true); // no page task: nothing else releases the map and the batch
+            }
 
             List<Guid> taskIds = new List<Guid>();
             for (int i = 0; i < frameCount; i++) {
@@ -259,7 +266,9 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         private static AtalaImage ParallelDecoderRasterizeScaledRegionTask(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, int frameIndex, Rectangle srcRect, Size scaledSize) {
             var pdfDecoder = new PdfDecoder();
             InitPdfDecoder(pdfDecoderSettings, ref pdfDecoder);
-            return pdfDecoder.RasterizeScaledRegion(stream, frameIndex, srcRect, scaledSize, null);
+            using (pdfDecoder) {
+                return pdfDecoder.RasterizeScaledRegion(stream, frameIndex, srcRect, scaledSize, null);
+            }
         }
 
         private static AtalaImage ProcessRasterizeScaledRegionTask(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, int frameIndex, Rectangle srcRect, Size scaledSize, CancellationToken cancellationToken) {
@@ -463,7 +472,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                     AddCallbackSent(groupId);
                     bool destroyResources = false;
                     if (pageProcessedHandler != null) {
-                        if (pTask == null || !pTask.IsCancelled()) {
+                        if (pTask == null || pTask.TryComplete()) {
                             ReleaseTask(streamId, groupId, taskId, IsBatchOperationFinished(groupId));
                             destroyResources = true;
                         }
@@ -535,7 +544,10 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                             }
                         }
                     }
-                    catch {
+                    catch (Exception ex) {
+                        if (Logger != null && Logger.IsLogged(TraceEventType.Error)) {
+                            Logger.LogError($"{nameof(PdfDecoderMultiprocessor)}.ProcessTask result error: {ex.ToString()}");
+                        }
                         convertedImage = null;
                     }
                     tasks[taskId].GetProcess().StandardInput.WriteLine(); // next command, eg. exit just after reading image
@@ -560,15 +572,16 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         private static void ProcessTheNext() {
             Guid taskId;
             lock (tasksToProcessSynchObj) {
-                if (tasksToProcess.Count == 0) {
+                // checked and counted under the lock, so that callers racing here do not pass ParallelCount
+                if (tasksToProcess.Count == 0 || Interlocked.Read(ref parallelProcessing) >= ParallelCount) {
                     return;
                 }
                 taskId = tasksToProcess[0];
                 tasksToProcess.RemoveAt(0);
-            }
-            if (tasks.TryGetValue(taskId, out ProcessWorker t)) {
-                Interlocked.Increment(ref parallelProcessing);
-                t.Start2();
+                if (tasks.TryGetValue(taskId, out ProcessWorker t)) {
+                    Interlocked.Increment(ref parallelProcessing);
+                    t.Start2();
+                }
             }
         }
         
@@ -598,6 +611,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
 
         private class ProcessWorker : IDisposable {
             private bool taskProcessCanceled = false;
+            private bool taskProcessCompleted = false;
             private readonly object taskProcessSynchObj = new object();
             private Process taskProcess = null;
             private BackgroundWorker taskBackgroundWorker = null;
@@ -609,6 +623,14 @@ namespace Atalasoft.PdfReader.Multiprocessing {
             
             private void SetCanceled(bool canceled) {
                 taskProcessCanceled = canceled;
+            }
+            
+            // marks the task completed unless it was cancelled, so that a later Cancel does not wait
+            public bool TryComplete() {
+                lock (SyncRoot()) {
+                    taskProcessCompleted = !IsCancelled();
+                    return taskProcessCompleted;
+                }
             }
             
             public object SyncRoot() {
@@ -661,6 +683,9 @@ namespace Atalasoft.PdfReader.Multiprocessing {
             
             public void Cancel() {
                 lock (SyncRoot()) {
+                    if (taskProcessCompleted) {
+                        return; // released at its completion
+                    }
                     SetCanceled(true);
                     if (GetProcess() != null) {
                         try {
@@ -676,7 +701,11 @@ namespace Atalasoft.PdfReader.Multiprocessing {
             }
             
             public void Signal() {
-                taskExitedWaitHandle.Set();
+                try {
+                    taskExitedWaitHandle.Set();
+                }
+                catch (ObjectDisposedException) { // released by its caller once the result came
+                }
             }
         }
     }
