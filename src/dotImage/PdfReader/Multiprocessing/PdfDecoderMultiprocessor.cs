@@ -580,7 +580,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 tasksToProcess.RemoveAt(0);
                 if (tasks.TryGetValue(taskId, out ProcessWorker t)) {
                     Interlocked.Increment(ref parallelProcessing);
-                    t.Start2();
+                    t.Start();
                 }
             }
         }
@@ -677,7 +677,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 }
             }
             
-            public void Start2() {
+            public void Start() {
                 taskBackgroundWorker.RunWorkerAsync();
             }
             
