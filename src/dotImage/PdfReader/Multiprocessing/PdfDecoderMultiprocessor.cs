@@ -203,7 +203,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         }
         
         private static void ProcessReadPdfPagesTask(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, PdfPageConvertedToAtalaImageHandler pageProcessedHandler, CancellationToken cancellationToken) {
-            Guid streamId = Guid.NewGuid();
+            Guid group = Guid.NewGuid();
 
             int frameCount = 0;
             lock (pdfDecoderSynchObj) {
@@ -213,23 +213,23 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 frameCount = imageInfo.FrameCount;
             }
 
-            Guid group = SaveStreamToMemoryMapFile(stream);
+            Guid streamId = SaveStreamToMemoryMapFile(stream);
 
-            InitializeBatchOperation(streamId, frameCount);
+            InitializeBatchOperation(group, frameCount);
             if (frameCount == 0) {
-                ReleaseTask(group, streamId, default(Guid), true); // no page task: nothing else releases the map and the batch
+                ReleaseTask(streamId, group, default(Guid), true); // no page task: nothing else releases the map and the batch
             }
 
             List<Guid> taskIds = new List<Guid>();
             for (int i = 0; i < frameCount; i++) {
                 string args = InitPageProcessingArgs(2, i, pdfDecoderSettings, null, null);
-                taskIds.Add(AddTask(group, streamId, args, pageProcessedHandler, i));
+                taskIds.Add(AddTask(streamId, group, args, pageProcessedHandler, i));
             }
 
-            while (!IsBatchOperationFinished(streamId)) {
+            while (!IsBatchOperationFinished(group)) {
                 if (cancellationToken.IsCancellationRequested) {
                     Parallel.ForEach(taskIds, new ParallelOptions { MaxDegreeOfParallelism = taskIds.Count }, taskId => {
-                        RemoveTask(group, streamId, taskId, true);
+                        RemoveTask(streamId, group, taskId, true);
                     });
                     break;
                 }
@@ -387,24 +387,24 @@ namespace Atalasoft.PdfReader.Multiprocessing {
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static Guid SaveStreamToMemoryMapFile(Stream stream) {
-            Guid group = Guid.NewGuid();
-            MemoryMappedFile file = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), group.ToString()), FileMode.CreateNew, null, stream.Length);
+            Guid streamId = Guid.NewGuid();
+            MemoryMappedFile file = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), streamId.ToString()), FileMode.CreateNew, null, stream.Length);
             using (MemoryMappedViewStream viewStream = file.CreateViewStream()) {
                 stream.Seek(0, SeekOrigin.Begin);
                 stream.CopyTo(viewStream);
                 viewStream.Flush();
             }
-            tasksMemoryMappedFiles.TryAdd(group, file);
-            return group;
+            tasksMemoryMappedFiles.TryAdd(streamId, file);
+            return streamId;
         }
         
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private static void RemoveStreamFromMemoryMapFile(Guid groupId) {
-            if (tasksMemoryMappedFiles.TryRemove(groupId, out MemoryMappedFile file)) {
+        private static void RemoveStreamFromMemoryMapFile(Guid streamId) {
+            if (tasksMemoryMappedFiles.TryRemove(streamId, out MemoryMappedFile file)) {
                 if (file != null) {
                     try {
                         file.Dispose();
-                        File.Delete(Path.Combine(Path.GetTempPath(), groupId.ToString()));
+                        File.Delete(Path.Combine(Path.GetTempPath(), streamId.ToString()));
                     }
                     catch {
                     }
