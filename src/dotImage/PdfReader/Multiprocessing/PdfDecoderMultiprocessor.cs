@@ -78,7 +78,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         static PdfDecoderMultiprocessor() {
             using (PdfDecoder p = new PdfDecoder()) {
                 pdfDecoderDefault = new PdfDecoderMultiprocessorSettings();
-                pdfDecoderDefault.Resolution = (int?)p.Resolution;
+                pdfDecoderDefault.Resolution = p.Resolution;
                 
                 if (p.RenderSettings != null) {
                     pdfDecoderDefault.RenderSettings = new RenderSettings();
@@ -182,7 +182,6 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         }
         
         private static void ParallelDecoderReadPageTasks(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, PdfPageConvertedToAtalaImageHandler pageProcessedHandler, int frameCount, CancellationToken cancellationToken) {
-            var newPageProcessedHandler = pageProcessedHandler;
             var pdfDecoder = new PdfDecoder();
             InitPdfDecoder(pdfDecoderSettings, ref pdfDecoder);
             using (pdfDecoder) {
@@ -195,7 +194,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                     if (pageProcessedHandler != null) {
                         int pageIndex = i;
                         Task.Run(() => {
-                            newPageProcessedHandler(image, pageIndex);
+                            pageProcessedHandler(image, pageIndex);
                         }, cancellationToken);
                     }
                 }
