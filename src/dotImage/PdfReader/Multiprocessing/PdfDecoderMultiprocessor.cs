@@ -436,13 +436,13 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static bool IsBatchOperationFinished(Guid groupId) {
-            if (!callbacksCounts.TryGetValue(groupId, out int totalcallbacksToSent)) {
+            if (!callbacksCounts.TryGetValue(groupId, out int totalCallbacksToSend)) {
                 return true;
             }
-            if (!callbacksSent.TryGetValue(groupId, out int numcallbacksSent)) {
+            if (!callbacksSent.TryGetValue(groupId, out int numCallbacksSent)) {
                 return true;
             }
-            return numcallbacksSent >= totalcallbacksToSent;
+            return numCallbacksSent >= totalCallbacksToSend;
         }
 
         private static Guid AddTask(Guid streamId, Guid groupId, string args, PdfPageConvertedToAtalaImageHandler pageProcessedHandler, int frameIndex) {
@@ -506,7 +506,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
             AtalaImage convertedImage = null;
             try {
                 string sourceId = streamId.ToString();
-                string targetid = taskId.ToString() + "_out";
+                string targetId = taskId.ToString() + "_out";
 
                 tasks[taskId].SetProcess(new Process());
                 try {
@@ -515,7 +515,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                             return;
                         }
                         tasks[taskId].GetProcess().StartInfo.FileName = compiler.ExePath;
-                        tasks[taskId].GetProcess().StartInfo.Arguments = $"\"{sourceId}\" \"{targetid}\" {args}";
+                        tasks[taskId].GetProcess().StartInfo.Arguments = $"\"{sourceId}\" \"{targetId}\" {args}";
                         tasks[taskId].GetProcess().StartInfo.CreateNoWindow = true;
                         tasks[taskId].GetProcess().StartInfo.UseShellExecute = false;
                         tasks[taskId].GetProcess().StartInfo.RedirectStandardOutput = true;
@@ -537,7 +537,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                         return;
                     }
                     try {
-                        using (MemoryMappedFile file = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), targetid), FileMode.Open)) {
+                        using (MemoryMappedFile file = MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), targetId), FileMode.Open)) {
                             using (MemoryMappedViewStream viewStream = file.CreateViewStream()) {
                                 convertedImage = new AtalaImage(viewStream);
                             }
@@ -555,7 +555,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
                 finally {
                     tasks[taskId].GetProcess().Dispose();
                     tasks[taskId].SetProcess(null);
-                    File.Delete(Path.Combine(Path.GetTempPath(), targetid)); // a killed worker leaves its result map
+                    File.Delete(Path.Combine(Path.GetTempPath(), targetId)); // a killed worker leaves its result map
                 }
             }
             catch (Exception ex) {
