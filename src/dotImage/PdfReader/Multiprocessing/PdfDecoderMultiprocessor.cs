@@ -129,7 +129,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         
         private static AtalaImage ParallelDecoderNewAtalaImageTask(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, int frameIndex) {
             var pdfDecoder = new PdfDecoder();
-            InitPdfDecoder(pdfDecoderSettings, ref pdfDecoder);
+            InitPdfDecoder(pdfDecoderSettings, pdfDecoder);
             using (pdfDecoder) {
                 return pdfDecoder.Read(stream, frameIndex, null);
             }
@@ -183,7 +183,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         
         private static void ParallelDecoderReadPageTasks(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, PdfPageConvertedToAtalaImageHandler pageProcessedHandler, int frameCount, CancellationToken cancellationToken) {
             var pdfDecoder = new PdfDecoder();
-            InitPdfDecoder(pdfDecoderSettings, ref pdfDecoder);
+            InitPdfDecoder(pdfDecoderSettings, pdfDecoder);
             using (pdfDecoder) {
                 for (int i = 0; i < frameCount; i++) {
                     if (cancellationToken.IsCancellationRequested) {
@@ -207,7 +207,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
             int frameCount = 0;
             lock (pdfDecoderSynchObj) {
                 stream.Seek(0, SeekOrigin.Begin);
-                InitPdfDecoder(pdfDecoderSettings, ref pdfDecoder);
+                InitPdfDecoder(pdfDecoderSettings, pdfDecoder);
                 ImageInfo imageInfo = pdfDecoder.GetImageInfo(stream);
                 frameCount = imageInfo.FrameCount;
             }
@@ -264,7 +264,7 @@ namespace Atalasoft.PdfReader.Multiprocessing {
         
         private static AtalaImage ParallelDecoderRasterizeScaledRegionTask(PdfDecoderMultiprocessorSettings pdfDecoderSettings, Stream stream, int frameIndex, Rectangle srcRect, Size scaledSize) {
             var pdfDecoder = new PdfDecoder();
-            InitPdfDecoder(pdfDecoderSettings, ref pdfDecoder);
+            InitPdfDecoder(pdfDecoderSettings, pdfDecoder);
             using (pdfDecoder) {
                 return pdfDecoder.RasterizeScaledRegion(stream, frameIndex, srcRect, scaledSize, null);
             }
@@ -298,14 +298,14 @@ namespace Atalasoft.PdfReader.Multiprocessing {
             ImageInfo imageInfo;
             lock (pdfDecoderSynchObj) {
                 stream.Seek(0, SeekOrigin.Begin);
-                InitPdfDecoder(pdfDecoderSettings, ref pdfDecoder);
+                InitPdfDecoder(pdfDecoderSettings, pdfDecoder);
                 imageInfo = pdfDecoder.GetImageInfo(stream);
             }
             stream.Seek(0, SeekOrigin.Begin);
             return imageInfo.FrameCount;
         }
         
-        private static void InitPdfDecoder(PdfDecoderMultiprocessorSettings pdfDecoderSettings, ref PdfDecoder pdfDecoder) {
+        private static void InitPdfDecoder(PdfDecoderMultiprocessorSettings pdfDecoderSettings, PdfDecoder pdfDecoder) {
             if (pdfDecoderSettings.Resolution.HasValue) {
                 pdfDecoder.Resolution = pdfDecoderSettings.Resolution.Value;
             }
